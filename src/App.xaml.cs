@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace InstaladorDataObra;
+
+public partial class App : Application
+{
+}
