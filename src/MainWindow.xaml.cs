@@ -86,6 +86,8 @@ public partial class MainWindow : Window
 
     private void btnCancelar_Click(object sender, RoutedEventArgs e)
     {
+        // While the window waits for Instalar nothing watches the token, so the installer closes here.
+        if (btnInstalar.Visibility == Visibility.Visible) { Application.Current.Shutdown(0); return; }
         btnCancelar.IsEnabled = false;
         lblEstado.Text = "Cancelando...";
         _cts.Cancel();
@@ -153,10 +155,10 @@ public partial class MainWindow : Window
                 progressBar.Value = 0;
                 lblPorcentaje.Text = "";
                 // Staging is rebuilt from scratch each run, so leftovers from an aborted run never
-                // get applied.
+                // get applied; if it can't be cleared the install stops with an error.
                 if (Directory.Exists(staging))
                 {
-                    try { Directory.Delete(staging, recursive: true); } catch { }
+                    Directory.Delete(staging, recursive: true);
                 }
                 Directory.CreateDirectory(staging);
                 var totalBytes2 = faltantes.Sum(a => (long)a.Tamano);
@@ -241,9 +243,10 @@ public partial class MainWindow : Window
             await Task.Delay(800);
             Application.Current.Shutdown(0);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested)
         {
-            // A cancel leaves no staging behind, and the installer exits with code 0.
+            // A cancel leaves no staging behind, and the installer exits with code 0. An HttpClient
+            // timeout is an OperationCanceledException too, so the filter sends it to the error path.
             try { if (Directory.Exists(staging)) Directory.Delete(staging, recursive: true); } catch { }
             Application.Current.Shutdown(0);
         }
@@ -270,11 +273,13 @@ public partial class MainWindow : Window
         {
             // Only processes whose executable lies under the install folder count; a DataObra
             // running elsewhere does not block the install.
-            var corriendo = Process.GetProcessesByName("DataObra").Any(p =>
+            var procesos = Process.GetProcessesByName("DataObra");
+            var corriendo = procesos.Any(p =>
             {
                 try { return p.MainModule?.FileName?.StartsWith(_carpetaApp, StringComparison.OrdinalIgnoreCase) ?? false; }
                 catch { return false; }
             });
+            foreach (var p in procesos) p.Dispose();
             if (!corriendo) return;
             lblEstado.Text = "Esperando que se cierre DataObra...";
             await Task.Delay(500, _cts.Token);
