@@ -107,17 +107,16 @@ public partial class MainWindow : Window
             string jsonManifiesto;
             using (var cliente = new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
             {
-                var json = await cliente.GetStringAsync(UrlsActualizador.UrlManifiesto(_contenedor));
-                jsonManifiesto = json;
-                manifiesto = ManifiestoApp.Parsear(json);
+                jsonManifiesto = await cliente.GetStringAsync(UrlsActualizador.UrlManifiesto(_contenedor));
+                manifiesto = ManifiestoApp.Parsear(jsonManifiesto);
             }
             Log($"Manifiesto: versión {manifiesto.Version}, {manifiesto.Archivos.Count} archivos.");
 
             await EsperarCierreAppAsync();
 
             lblEstado.Text = "Verificando archivos existentes...";
-            var totalBytes = manifiesto.Archivos.Sum(a => (long)a.Tamano);
-            var progresoB = new Progress<long>(verificados =>
+            var totalBytes = manifiesto.Archivos.Sum(a => a.Tamano);
+            IProgress<long> progresoVerif = new Progress<long>(verificados =>
             {
                 // Guard against an empty manifest or all zero-size files to avoid dividing by
                 // zero.
@@ -125,7 +124,6 @@ public partial class MainWindow : Window
                 progressBar.Value = Math.Min(100.0, verificados * 100.0 / divisor);
                 lblPorcentaje.Text = $"Verificados {FormatBytes(verificados)} de {FormatBytes(totalBytes)}";
             });
-            IProgress<long> progresoVerif = progresoB;
             var faltantes = await Task.Run(() =>
             {
                 var lista = new List<ArchivoManifiesto>();
@@ -138,7 +136,7 @@ public partial class MainWindow : Window
                     // SHA-256. A file is missing unless it exists, has the listed size and its
                     // hash matches case-insensitively.
                     if (!File.Exists(local) || new FileInfo(local).Length != archivo.Tamano
-                        || !string.Equals(MotorActualizacion.HashArchivos.CalcularSha256(local),
+                        || !string.Equals(HashArchivos.CalcularSha256(local),
                             archivo.Hash, StringComparison.OrdinalIgnoreCase))
                     {
                         lista.Add(archivo);
@@ -161,7 +159,7 @@ public partial class MainWindow : Window
                     Directory.Delete(staging, recursive: true);
                 }
                 Directory.CreateDirectory(staging);
-                var totalBytes2 = faltantes.Sum(a => (long)a.Tamano);
+                var totalBytes2 = faltantes.Sum(a => a.Tamano);
                 long acumulado = 0;
                 using var cliente = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
                 foreach (var archivo in faltantes)
@@ -186,7 +184,7 @@ public partial class MainWindow : Window
 
                     lblEstado.Text = $"Verificando {archivo.Ruta}...";
                     var hashDestino = await Task.Run(() =>
-                        MotorActualizacion.HashArchivos.CalcularSha256(destino), _cts.Token);
+                        HashArchivos.CalcularSha256(destino), _cts.Token);
                     // Each download is checked against the manifest hash before anything is
                     // applied; one mismatch aborts the whole install.
                     if (!string.Equals(hashDestino, archivo.Hash, StringComparison.OrdinalIgnoreCase))
