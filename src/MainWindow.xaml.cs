@@ -159,7 +159,7 @@ public partial class MainWindow : Window
                     Directory.Delete(staging, recursive: true);
                 }
                 Directory.CreateDirectory(staging);
-                var totalBytes2 = faltantes.Sum(a => a.Tamano);
+                var totalDescarga = faltantes.Sum(a => a.Tamano);
                 long acumulado = 0;
                 using var cliente = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
                 foreach (var archivo in faltantes)
@@ -173,10 +173,10 @@ public partial class MainWindow : Window
                     await DescargarArchivoAsync(cliente, url, destino,
                         leidos =>
                         {
-                            var divisor = totalBytes2 > 0 ? totalBytes2 : 1;
+                            var divisor = totalDescarga > 0 ? totalDescarga : 1;
                             var porcentaje = (baseAcumulado + leidos) * 100.0 / divisor;
                             progressBar.Value = Math.Min(100.0, porcentaje);
-                            lblPorcentaje.Text = $"{FormatBytes(baseAcumulado + leidos)} de {FormatBytes(totalBytes2)}";
+                            lblPorcentaje.Text = $"{FormatBytes(baseAcumulado + leidos)} de {FormatBytes(totalDescarga)}";
                         });
                     // Advance by the manifest size, not the bytes received, so the next file's
                     // progress starts from a fixed base.
